@@ -1,0 +1,3 @@
+namespace CyveTor.Db.Cli.Commands.Check;
+
+public record CompareError(string Error, CompareContext Context);

@@ -1,0 +1,5 @@
+using Finkit.ManicTime.Shared.Timelines.ChangeLogs;
+
+namespace CyveTor.Db.Cli.Commands.GetChanges;
+
+public record ChangesFile(Change[] Changes);
