@@ -24,9 +24,9 @@ internal static class Program
     return await StartAsync(args, cancellationTokenSource.Token);
   }
 
-  private static async Task<int> StartAsync(string[] args, CancellationToken cancellationToken)
+  internal static async Task<int> StartAsync(string[] args, CancellationToken cancellationToken)
   {
-    var commandLine = new CommandLine(args);
+    var commandLine = CommandLine.Parse(args);
 
     var services = new ServiceCollection();
     services.AddDbCli(commandLine);
@@ -38,6 +38,10 @@ internal static class Program
     try
     {
       return await application.RunAsync(cancellationToken).ConfigureAwait(false);
+    }
+    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+    {
+      return ExitCodes.Canceled;
     }
     catch (Exception ex)
     {

@@ -3,8 +3,8 @@ using CyveTor.Db.Cli.Commands.Check;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
 using CyveTor.Db.DocumentDb;
-using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
-using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 namespace CyveTor.Db.Cli.Commands;
 

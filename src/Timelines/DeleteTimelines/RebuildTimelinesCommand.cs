@@ -1,7 +1,7 @@
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Databases.Sql.Timelines;
-using Oblatix.CyveTor.Shared.Databases.Sql.Timelines.Dto;
-using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Dto;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.Cli.ConsoleWriting;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
@@ -101,12 +101,12 @@ public class RebuildTimelinesCommand : ICommand
     CancellationToken cancellationToken)
   {
     TimelineBaseSchema baseSchema;
-    if (timeline.Schema.Type.BaseType?.Name == "CyveTor/Generic/Group")
+    if (timeline.Schema.Type.BaseType?.Name == "ManicTime/Generic/Group")
     {
       baseSchema = TimelineBaseSchema.Group;
     }
     else if (timeline.Schema.Type.BaseType?.Name ==
-      "CyveTor/Generic/GroupList")
+      "ManicTime/Generic/GroupList")
     {
       baseSchema = TimelineBaseSchema.GroupList;
     }
@@ -121,7 +121,7 @@ public class RebuildTimelinesCommand : ICommand
     }
 
     TimelineSchema schema =
-      timeline.Schema.Type.Name == "CyveTor/ComputerUsage" ?
+      timeline.Schema.Type.Name == "ManicTime/ComputerUsage" ?
         TimelineSchema.ComputerUsage : TimelineSchema.Other;
 
     if (timeline.PrivateChangeLog != null)

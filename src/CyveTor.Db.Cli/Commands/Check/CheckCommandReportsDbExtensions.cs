@@ -1,10 +1,11 @@
 using System.Runtime.CompilerServices;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Reporting;
-using Finkit.ManicTime.Shared.Reporting.ActivityReport;
-using Finkit.ManicTime.Shared.Reporting.Generator;
-using Finkit.ManicTime.Shared.Reporting.Sql;
-using Finkit.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Reporting;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.Generator;
+using Oblatix.ManicTime.Shared.Reporting.Sql;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
 using CyveTor.Db.ReportsDb;

@@ -4,7 +4,7 @@ using CyveTor.Db.Cli.Commands.Compare;
 using CyveTor.Db.Database;
 using CyveTor.Db.DbConnectionProviders.Sqlite;
 using CyveTor.Db.SharedDb;
-using Oblatix.ManicTime.Shared.ConsoleWriting;
+using CyveTor.Db.Cli.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Time;
 using System.Data.Common;
 using System.Globalization;
@@ -13,12 +13,6 @@ using System.Text.Json;
 
 namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups
 {
-    [Help(
-        "-bd <backup directory>",
-        "[-bf <backup file name>]",
-        "[-tk <timeline key>]",
-        "[-ft <from time> (YYYY-MM-DD or YYYY-MM-DDThh:mm:ss)]",
-        "[-tt <to time> (YYYY-MM-DD or YYYY-MM-DDThh:mm:ss)]")]
     public class CheckSnapshotBackupsCommandParameters
     {
         private static readonly CommandLineParameter BackupDirParameter = new CommandLineParameter("-bd", true);
@@ -81,6 +75,12 @@ namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups
         }
     }
     
+    [Help(
+        "-bd <backup directory>",
+        "[-bf <backup file name>]",
+        "[-tk <timeline key>]",
+        "[-ft <from time> (YYYY-MM-DD or YYYY-MM-DDThh:mm:ss)]",
+        "[-tt <to time> (YYYY-MM-DD or YYYY-MM-DDThh:mm:ss)]")]
     public class CheckSnapshotBackupsCommand : ICommand
     {
         public async Task ExecuteAsync(string[] arguments, CancellationToken cancellationToken)

@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 
 namespace CyveTor.Db.Cli.Commands.GetChanges;
 

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyveTor.Db.Cli.CommandLineParsing;
 using CyveTor.Db.Cli.ConsoleWriting;
-using CyveTor.Db.Cli.Database;
 using CyveTor.Db.Database;
 using CyveTor.Db.DocumentDb;
 using CyveTor.Db.SharedDb;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyveTor.Db.Cli.CommandLineParsing;
-using CyveTor.Db.Cli.Database;
 using CyveTor.Db.Database;
 
 namespace CyveTor.Db.Cli.Commands.ImportTimelines;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.Cli.ConsoleWriting;
 
 namespace CyveTor.Db.Cli.Commands.ImportTimelines;
@@ -71,7 +71,7 @@ public class SourceChanges
 
     private static void AddChange(Dictionary<int, Change> changes, Change change)
     {
-        if (change.ChangeType == ChangeType.Removed)
+        if (change.ChangeType == ChangeType.Delete)
         {
             changes.Remove(change.EntityId);
             return;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Finkit.ManicTime.Shared.Databases.Sql.Timelines;
-using Finkit.ManicTime.Shared.Databases.Sql.Timelines.Dto;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Dto;
 
 namespace CyveTor.Db.Cli.Commands.ImportTimelines;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.Cli.ConsoleWriting;
 
 namespace CyveTor.Db.Cli.Commands.ImportTimelines;
@@ -25,7 +25,7 @@ public class TargetChanges
             ++targetChangeCount;
             if (targetChange.EntityType == EntityTypes.Activity)
             {
-                if (targetChange.ChangeType == ChangeType.Removed)
+                if (targetChange.ChangeType == ChangeType.Delete)
                 {
                     activityContentHashByIds.Remove(targetChange.EntityId);
                 }
@@ -36,7 +36,7 @@ public class TargetChanges
             }
             else if (targetChange.EntityType == EntityTypes.Group)
             {
-                if (targetChange.ChangeType == ChangeType.Removed)
+                if (targetChange.ChangeType == ChangeType.Delete)
                 {
                     groupKeyById.Remove(targetChange.EntityId);
                 }
@@ -47,7 +47,7 @@ public class TargetChanges
             }
             else if (targetChange.EntityType == EntityTypes.Folder)
             {
-                if (targetChange.ChangeType == ChangeType.Removed)
+                if (targetChange.ChangeType == ChangeType.Delete)
                 {
                     folderKeyById.Remove(targetChange.EntityId);
                 }

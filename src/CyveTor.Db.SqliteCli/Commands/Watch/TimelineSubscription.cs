@@ -1,4 +1,4 @@
-using CyveTor.Db.CoreDb;
+using Oblatix.ManicTime.Shared;
 
 namespace CyveTor.Db.Cli.Commands.Watch;
 

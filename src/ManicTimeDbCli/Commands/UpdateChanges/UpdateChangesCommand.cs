@@ -2,9 +2,8 @@ using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
 using CyveTor.Db.Cli.ConsoleWriting;
 using Newtonsoft.Json;
-using Finkit.ManicTime.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.Cli.Commands.GetChanges;
-using CyveTor.Db.SharedDb.Writes;
 
 namespace CyveTor.Db.Cli.Commands.UpdateChanges
 {

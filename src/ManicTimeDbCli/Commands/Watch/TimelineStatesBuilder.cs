@@ -1,5 +1,5 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Databases.Sql.Timelines.Dto;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Dto;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.SharedDb;
 

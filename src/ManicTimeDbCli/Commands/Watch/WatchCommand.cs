@@ -2,7 +2,7 @@ using System.Text;
 using CyveTor.Db.SharedDb;
 using CyveTor.Db.DocumentDb;
 using CyveTor.Db.Database;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using CyveTor.Db.CoreDb;
 
 namespace CyveTor.Db.Cli.Commands.Watch

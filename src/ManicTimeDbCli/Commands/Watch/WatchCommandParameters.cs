@@ -1,5 +1,4 @@
 using CyveTor.Db.Cli.CommandLineParsing;
-using CyveTor.Db.Cli.ConnectionProviders;
 
 namespace CyveTor.Db.Cli.Commands.Watch
 {

@@ -4,14 +4,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Dto;
-using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Queries;
-using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Statements;
-using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Statements.Helpers;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
-using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Statements.TimelineStatements;
 using System.Runtime.CompilerServices;
 using CyveTor.Db.Cli.ConsoleWriting;
 

@@ -479,7 +479,7 @@ public static class CheckCommandDbQueryableExtensions
                 ? entity.ChangeId.Sequence
                 : deletedEntities.TryGetValue(entityId, out var deletionSequence) ? deletionSequence : (int?)null;
 
-            var expectedChangeType = entity?.ChangeType ?? ChangeType.Deleted;
+            var expectedChangeType = entity?.ChangeType ?? ChangeType.Delete;
 
             var index = entityChangeByEntityIdIndex.GetValueOrDefault(entityId);
 

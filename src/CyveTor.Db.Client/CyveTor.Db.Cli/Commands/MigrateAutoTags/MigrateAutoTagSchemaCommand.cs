@@ -1,5 +1,4 @@
 using CyveTor.Db.Cli.ConsoleWriting;
-using CyveTor.Db.Cli.Infrastructure;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;
 using CyveTor.Db.DocumentDb;

@@ -129,8 +129,8 @@ public class RepairCommand : ICommand
         IOHelper.PerformIOActionWithRetry(
           () =>
           {
-              File.Move(databasePath, dir + "\\ManicTimeCore.corrupted.db", true);
-              File.Move(tempDatabasePath, dir + "\\ManicTimeCore.db", true);
+              File.Move(databasePath, Path.Combine(dir!, "ManicTimeCore.corrupted.db"), true);
+              File.Move(tempDatabasePath, Path.Combine(dir!, "ManicTimeCore.db"), true);
               File.Delete(tempDatabasePath);
           }
       );
@@ -139,7 +139,7 @@ public class RepairCommand : ICommand
     private string[] CreateMigrateParameters(string connectionString)
     {
         var sqliteConnectionStringBuilder = new SqliteConnectionStringBuilder(connectionString);
-        var tempDbPath = Path.GetDirectoryName(sqliteConnectionStringBuilder.DataSource) + @"\ManicTimeCore.repaired.db";
+        var tempDbPath = Path.Combine(Path.GetDirectoryName(sqliteConnectionStringBuilder.DataSource)!, "ManicTimeCore.repaired.db");
         return ["-dbpa", sqliteConnectionStringBuilder.DataSource ?? "", "-tdbpa", tempDbPath ?? ""];
     }
 

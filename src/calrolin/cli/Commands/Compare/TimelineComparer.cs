@@ -3,11 +3,10 @@ using System.Runtime.CompilerServices;
 using CyveTor.Db.Cli.Commands.Check;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.DbConnectionProviders;
-using CyveTor.Db.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using CyveTor.Db.Database;
-using Oblatix.ManicTime.Shared.ConsoleWriting;
+using CyveTor.Db.Cli.ConsoleWriting;
 
 namespace CyveTor.Db.Cli.Commands.Compare;
 
@@ -93,7 +92,7 @@ public static class TimelineComparer
         {
             if (ignoreEntityTypes == null || !ignoreEntityTypes.Contains(change.EntityType))
             {
-                if (change.ChangeType == ChangeType.Deleted)
+                if (change.ChangeType == ChangeType.Delete)
                     entities.Remove(change.EntityId);
                 else
                     entities[change.EntityId] = CompareEntity.Create(change);

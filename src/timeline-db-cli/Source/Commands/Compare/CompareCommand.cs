@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Shared;
+using Oblatix.ManicTime.Shared;
 using CyveTor.Db.Cli.CommandLineParsing;
 using CyveTor.Db.Cli.Commands.Check;
 using CyveTor.Db.Cli.ConsoleWriting;

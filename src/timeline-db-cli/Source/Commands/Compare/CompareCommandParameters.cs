@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CyveTor.Db.Cli.CommandLineParsing;
-using CyveTor.Db.Cli.Settings;
 using CyveTor.Db.DbConnectionProviders;
 using CyveTor.Db.SharedDb;
 
@@ -31,7 +30,7 @@ public class CompareCommandParameters : BaseCommandParameters
         SecondDbProviderConnectionString = CommandParameters.GetValueOrDefault(SecondDbProviderConnectionStringParameter.Name);
         SecondDbPath = CommandParameters.GetValueOrDefault(SecondDbPathParameter.Name);
 
-        SecondConnectionProvider = DbConnectionProvider.Get(DatabaseType.Unknown, settingsProvider: null, SecondDbProvider, SecondDbPath, dbPort: null, SecondDbProviderConnectionString);
+        SecondConnectionProvider = DbConnectionProvider.Get(DatabaseType.Unknown, db: null, SecondDbProvider, SecondDbPath, dbPassword: null, SecondDbProviderConnectionString);
 
         if (CommandParameters.TryGetValue(IgnoreEntityTypesParameter.Name, out var ignoreEntityTypes))
         {

@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Newtonsoft.Json;
 
 namespace CyveTor.Db.Cli.Commands.Compare;

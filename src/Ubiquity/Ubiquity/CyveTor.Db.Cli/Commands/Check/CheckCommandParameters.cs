@@ -8,7 +8,7 @@ using CyveTor.Db.Cli.CommandLineParsing;
 /// </summary>
 public class CheckCommandParameters : BaseCommandParameters
 {
-    private static readonly CommandLineParameter TimelineKeyParameter = new("-tk", required: true);
+    private static readonly CommandLineParameter TimelineKeyParameter = new("-tk", hasValue: true);
 
     private static readonly CommandLineParameter[] Parameters =
     [

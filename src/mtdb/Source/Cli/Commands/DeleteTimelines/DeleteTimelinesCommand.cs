@@ -1,5 +1,5 @@
 using CyveTor.Db.Cli.CommandLineParsing;
-using Oblatix.CyveTor.Shared.Databases.Sql.Timelines.Dto;
+using Oblatix.ManicTime.Shared.Databases.Sql.Timelines.Dto;
 using CyveTor.Db.Cli.ConsoleWriting;
 using CyveTor.Db.CoreDb;
 using CyveTor.Db.Database;

@@ -1,0 +1,7 @@
+namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups;
+
+public enum SnapshotBackupType
+{
+    Before,
+    After
+}
