@@ -13,7 +13,7 @@ public static class JsonSettings
 {
     public static JsonSerializerSettings Default { get; } = new()
     {
-        ContractResolver = new CamelCasePropertyNamesContractResolver(),
+        ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
         Converters = { new StringEnumConverter() },
         DateParseHandling = DateParseHandling.None,
     };
@@ -24,7 +24,7 @@ public static class ValueSerializerSettings
 {
     public static JsonSerializerSettings Json { get; } = new()
     {
-        ContractResolver = new CamelCasePropertyNamesContractResolver(),
+        ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
         Converters = { new StringEnumConverter() },
         DateParseHandling = DateParseHandling.None,
     };

@@ -281,8 +281,8 @@ public static class CheckCommandDbQueryableExtensions
         {
             var entities = privateChangeLogContinuesFrom == null
                 ? new ChangeLogEntities()
-                : publicChangeLogSnapshots[privateChangeLogContinuesFrom.Sequence].MustNotBeNull(
-                    nameof(publicChangeLogSnapshots) + "[" + nameof(privateChangeLogContinuesFrom) + "." + nameof(privateChangeLogContinuesFrom.Sequence) + "]");
+                : new ChangeLogEntities(publicChangeLogSnapshots[privateChangeLogContinuesFrom.Sequence].MustNotBeNull(
+                    nameof(publicChangeLogSnapshots) + "[" + nameof(privateChangeLogContinuesFrom) + "." + nameof(privateChangeLogContinuesFrom.Sequence) + "]"));
 
             var privateChangeLogSnapshots = new Dictionary<int, ChangeLogEntities?>();
 
