@@ -238,21 +238,36 @@ public static class CoreDbQueryableExtensions
 
     public static IAsyncEnumerable<ChangeLogEntityChange> GetEntityChangeByEntityIdIndexRowsAsync(this DbQueryable queryable, string changeLogKey,
         CancellationToken cancellationToken = default)
-        => queryable.QueryAsync($"select EntityId, CurrentChangeSequence, CurrentChangeType from Cl_EcId_{changeLogKey}",
+        => queryable.QueryIndexAsync($"Cl_EcId_{changeLogKey}", "EntityId, CurrentChangeSequence, CurrentChangeType",
             r => new ChangeLogEntityChange(Convert.ToInt32(r.GetValue(0)), Convert.ToInt32(r.GetValue(1)), Enum.Parse<ChangeType>(r.GetString(2))),
             cancellationToken);
 
     public static IAsyncEnumerable<EntityKeyItem> GetEntityKeyIndexRowsAsync(this DbQueryable queryable, string changeLogKey,
         CancellationToken cancellationToken = default)
-        => queryable.QueryAsync($"select EntityId, EntityType, EntityKeyHash, CurrentChangeSequence from Cl_Ek_{changeLogKey}",
+        => queryable.QueryIndexAsync($"Cl_Ek_{changeLogKey}", "EntityId, EntityType, EntityKeyHash, CurrentChangeSequence",
             r => new EntityKeyItem(Convert.ToInt32(r.GetValue(0)), r.GetString(1), r.IsDBNull(2) ? null : r.GetString(2), Convert.ToInt32(r.GetValue(3))),
             cancellationToken);
 
     public static IAsyncEnumerable<ChangeLogEntityReferenceCount> GetEntityReferenceCountIndexRowsAsync(this DbQueryable queryable, string changeLogKey,
         CancellationToken cancellationToken = default)
-        => queryable.QueryAsync($"select EntityId, ReferenceCount from Cl_Erc_{changeLogKey}",
+        => queryable.QueryIndexAsync($"Cl_Erc_{changeLogKey}", "EntityId, ReferenceCount",
             r => new ChangeLogEntityReferenceCount(Convert.ToInt32(r.GetValue(0)), Convert.ToInt32(r.GetValue(1))),
             cancellationToken);
+
+    /// <summary>The rows of an index table; none where the table is missing (migrate does not copy indexes: the host rebuilds them).</summary>
+    private static async IAsyncEnumerable<T> QueryIndexAsync<T>(this DbQueryable queryable, string table, string columns, Func<DbDataReader, T> read,
+        [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        if (!await queryable.TableExistsAsync(table, cancellationToken).ConfigureAwait(false))
+        {
+            yield break;
+        }
+
+        await foreach (var row in queryable.QueryAsync($"select {columns} from {table}", read, cancellationToken).ConfigureAwait(false))
+        {
+            yield return row;
+        }
+    }
 
     public static string GetContentSequenceName(string changeLogKey) => $"Timeline/Content/{changeLogKey}/Id";
 

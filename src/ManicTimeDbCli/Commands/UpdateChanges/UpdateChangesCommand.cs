@@ -29,7 +29,7 @@ namespace CyveTor.Db.Cli.Commands.UpdateChanges
 				var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 				await using (transaction.ConfigureAwait(false))
 				{
-					var changeLogKey = await connection.AsQueryable()
+					var changeLogKey = await transaction.AsQueryable()
 											.GetChangeLogKeyAsync(parameters.TimelineKey, parameters.ChangeLogKey, cancellationToken)
 											.ConfigureAwait(false);
 					foreach (var change in changesFile.Changes)

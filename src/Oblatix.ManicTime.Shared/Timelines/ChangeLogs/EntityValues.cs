@@ -117,5 +117,8 @@ public class EntityValuesDotNetConverter : System.Text.Json.Serialization.JsonCo
     }
 
     public override void Write(System.Text.Json.Utf8JsonWriter writer, EntityValues value, System.Text.Json.JsonSerializerOptions options)
-        => writer.WriteRawValue(value.ToJsonObject().ToString(Formatting.None));
+    {
+        using var document = System.Text.Json.JsonDocument.Parse(value.ToJsonObject().ToString(Formatting.None));
+        document.WriteTo(writer);
+    }
 }

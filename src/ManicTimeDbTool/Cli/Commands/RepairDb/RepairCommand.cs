@@ -71,6 +71,7 @@ public class RepairCommand : ICommand
                             null).OpenAsync(cancellationToken).ConfigureAwait(false);
 
                         await RepairChangeLog(tempConnection.AsQueryable(), changeLog, changeRowsContentId, cancellationToken);
+                        await tempConnection.AsQueryable().SetSequenceAsync($"Timeline/Content/{changeLog.ChangeLogKey}/Id", contentRowsContentId, cancellationToken).ConfigureAwait(false);
                         databasePath = commandArgs[1];
                         tempDatabasePath = commandArgs[3];
                     }
