@@ -19,6 +19,8 @@ public static class Cli
 
     public static async Task<(int ExitCode, string Output)> RunAsync(CancellationToken cancellationToken, params string[] args)
     {
+        // A fresh process: the output settings are static.
+        JsonSettings.Default.Formatting = Formatting.None;
         var output = new StringWriter();
         var original = Console.Out;
         Console.SetOut(output);
