@@ -274,8 +274,8 @@ public static class StandInWriter
             var activities = entities.GetAll(EntityTypes.Activity).Select(c =>
             {
                 var activity = ActivityReportEntityTranslator.CreateActivity(c.ChangeId, c.EntityId, c.NewValues, timeline.TimelineKey, timeline.PublishKey);
-                activity.CommonGroupId = activity.GroupId is int groupId ? groups[groupId].CommonId : null;
-                activity.CommonGroupListId = activity.GroupListId is int groupListId ? groupLists[groupListId].CommonId : null;
+                activity.CommonGroupId = activity.GroupId is int groupId ? groups.GetValueOrDefault(groupId)?.CommonId : null;
+                activity.CommonGroupListId = activity.GroupListId is int groupListId ? groupLists.GetValueOrDefault(groupListId)?.CommonId : null;
                 return (activity.ActivityId, (object)activity);
             });
 
