@@ -6,6 +6,4 @@ public readonly record struct DateTimeSeconds(DateTime Value)
     public static explicit operator DateTimeSeconds(DateTime time) => new(time.AddTicks(-(time.Ticks % TimeSpan.TicksPerSecond)));
 
     public static implicit operator DateTime(DateTimeSeconds time) => time.Value;
-
-    public override string ToString() => Value.ToString("yyyy-MM-ddTHH:mm:ss");
 }

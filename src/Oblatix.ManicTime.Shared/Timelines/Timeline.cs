@@ -15,7 +15,6 @@ public class Timeline
 
     public string TimelineKey { get; }
     public string PublishKey { get; }
-    public int OwnerId { get; }
     public ChangeLogSchema Schema { get; }
     public ChangeLog? PublicChangeLog { get; }
     public ChangeLog? PrivateChangeLog { get; }
@@ -27,7 +26,6 @@ public class Timeline
     {
         TimelineKey = timeline.TimelineKey;
         PublishKey = timeline.PublishKey;
-        OwnerId = timeline.OwnerId;
         Schema = timeline.Schema;
         PublicChangeLogKey = timeline.PublicChangeLog?.ChangeLogKey;
         PrivateChangeLogKey = timeline.PrivateChangeLog?.ChangeLogKey;

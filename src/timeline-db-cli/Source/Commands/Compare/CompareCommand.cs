@@ -9,7 +9,7 @@ using CyveTor.Db.Cli.ConsoleWriting;
 
 namespace CyveTor.Db.Cli.Commands.Compare;
 
-[Help("[-bd <backup directory>]", "[-ft <from time> YYYY-MM-DD or YYYY-MM-DDTHH:MM:SS]")]
+[Help("[-sdbpr <second database provider>]", "[-scs <second connection string>]", "[-sdbpa <second database path> (sqlite only)]", "[-tk <timeline key>]", "[-iet <comma-separated entity types to ignore>]")]
 public class CompareCommand : ICommand
 {
     public async Task ExecuteAsync(string[] arguments, CancellationToken cancellationToken)
