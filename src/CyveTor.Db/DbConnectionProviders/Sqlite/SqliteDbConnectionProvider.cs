@@ -91,17 +91,19 @@ public static class SqliteDatabase
         await connection.AsQueryable().ExecuteNonQueryAsync("pragma user_version = 0", cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Re-keys the database with the cipher given (the default one when empty); no new password decrypts it.</summary>
+    /// <summary>
+    /// Re-keys the database; no new password decrypts it. The cipher must be empty: SQLite3 Multiple Ciphers' default cipher,
+    /// the one a Password in the connection string opens.
+    /// </summary>
     public static async Task SetPasswordAsync(string path, string cipher, string? oldPassword, string? newPassword, CancellationToken cancellationToken)
     {
-        await using var connection = new SqliteConnection(CreateConnectionString(path, oldPassword, SqliteOpenMode.ReadWrite));
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        var queryable = connection.AsQueryable();
         if (!string.IsNullOrEmpty(cipher))
         {
-            await queryable.ExecuteScalarAsync("select sqlite3mc_config('cipher', @cipher)", cancellationToken, DbQueryParameter.Create("cipher", cipher)).ConfigureAwait(false);
+            throw new NotSupportedException($"Cipher '{cipher}' is not supported.");
         }
 
-        await queryable.ExecuteScalarAsync($"pragma rekey = '{(newPassword ?? "").Replace("'", "''")}'", cancellationToken).ConfigureAwait(false);
+        await using var connection = new SqliteConnection(CreateConnectionString(path, oldPassword, SqliteOpenMode.ReadWrite));
+        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+        await connection.AsQueryable().ExecuteScalarAsync($"pragma rekey = '{(newPassword ?? "").Replace("'", "''")}'", cancellationToken).ConfigureAwait(false);
     }
 }
