@@ -21,7 +21,7 @@ public record Document(string DocumentType, string Id, string? Key, JObject Cont
     };
 
     public static JObject ParseContent(string json)
-        => (JObject)JToken.ReadFrom(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
+        => JsonConvert.DeserializeObject<JObject>(json, ValueSerializerSettings.Json)!;
 }
 
 /// <summary>Which documents to read: null means any type (or id).</summary>

@@ -112,8 +112,7 @@ public class EntityValuesDotNetConverter : System.Text.Json.Serialization.JsonCo
     public override EntityValues Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
     {
         using var document = System.Text.Json.JsonDocument.ParseValue(ref reader);
-        var jsonReader = new JsonTextReader(new StringReader(document.RootElement.GetRawText())) { DateParseHandling = DateParseHandling.None };
-        return EntityValues.FromJsonObject(JToken.ReadFrom(jsonReader) as JObject);
+        return EntityValues.FromJsonObject(JsonConvert.DeserializeObject<JObject>(document.RootElement.GetRawText(), CyveTor.Db.ValueSerializerSettings.Json));
     }
 
     public override void Write(System.Text.Json.Utf8JsonWriter writer, EntityValues value, System.Text.Json.JsonSerializerOptions options)
