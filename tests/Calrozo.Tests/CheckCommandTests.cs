@@ -60,7 +60,7 @@ public class CheckCommandTests
               { "changeType": "Insert", "entityType": "folder", "entityId": 1, "values": { "key": "browsers", "name": "Browsers" } },
               { "changeType": "Insert", "entityType": "group", "entityId": 2, "values": { "key": "firefox.exe", "name": "Firefox", "folderId": 1 } },
               { "changeType": "Insert", "entityType": "group", "entityId": 3, "values": { "key": "firefox.exe", "name": "Firefox 2", "folderId": 1 } },
-              { "changeType": "Insert", "entityType": "activity", "entityId": 4, "values": { "name": "Mail", "groupId": 2, "folderId": 2, "startLocalTime": "2026-12-01T09:00:00", "endLocalTime": "2026-12-01T10:00:00" } },
+              { "changeType": "Insert", "entityType": "activity", "entityId": 4, "values": { "name": "Mail", "groupId": 2, "startLocalTime": "2026-12-01T09:00:00", "endLocalTime": "2026-12-01T10:00:00" } },
               { "changeType": "Delete", "entityType": "group", "entityId": 2 } ] } ] }
             """);
 

@@ -76,7 +76,7 @@ public static class CheckChangeLogExtensions
             if (isValid)
             {
                 var entityType = schema.EntityTypes[change.EntityType];
-                foreach (var e in CheckReferencedEntities(context, change, entities, entityType))
+                foreach (var e in CheckReferencedEntities(context, change, entities, entityType, schema))
                 {
                     isValid = false;
                     yield return e;
@@ -132,7 +132,7 @@ public static class CheckChangeLogExtensions
     }
 
     private static IEnumerable<CheckError> CheckReferencedEntities(
-        CheckContext context, Change change, ChangeLogEntities entities, ChangeLogEntityType entityType)
+        CheckContext context, Change change, ChangeLogEntities entities, ChangeLogEntityType entityType, ChangeLogSchema schema)
     {
         context = context with { Change = CheckChange.Create(change) };
 
@@ -158,7 +158,7 @@ public static class CheckChangeLogExtensions
         if (change.ChangeType is ChangeType.Delete)
         {
             foreach (var otherChange in entities.GetAll()
-                         .Where(e => entityType.GetReferencedEntities(e.NewValues).Any(re => re.Item2 == change.EntityId)))
+                         .Where(e => schema.EntityTypes[e.EntityType].GetReferencedEntities(e.NewValues).Any(re => re.Item2 == change.EntityId)))
             {
                 context = context with { OtherChange = CheckChange.Create(otherChange) };
                 yield return context.Error("Deleted entity is referenced");
