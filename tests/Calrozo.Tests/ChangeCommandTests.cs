@@ -26,6 +26,8 @@ public class ChangeCommandTests
         Assert.Equal([4], (await GetAsync("-ci", "4")).Select(Sequence));
         Assert.Equal([3, 4, 5], (await GetAsync("-fs", "3", "-ts", "5")).Select(Sequence));
         Assert.Equal([3, 4], (await GetAsync("-fn", "folderId")).Select(Sequence));
+        Assert.Equal([6, 8], (await GetAsync("-fn", "name", "-fv", "calrozo")).Select(Sequence));
+        Assert.Equal([5, 7, 9], (await GetAsync("-fv", "3")).Select(Sequence));
         Assert.Equal([5, 6, 7, 8], (await GetAsync("-cid", "2")).Select(Sequence));
         var clk = Changes((await Cli.RunAsync(db.With("getchanges", "-clk", StandInDb.PublicChangeLog(Applications), "-nf"))).Output);
         Assert.Equal(9, clk.Length);
@@ -36,6 +38,9 @@ public class ChangeCommandTests
 
         var (_, lengths) = await Cli.RunAsync(db.With("getchanges", "-tk", Applications, "-et", "folder", "-lo"));
         Assert.Equal([$"\"{clk[0]["changeId"]}\", 36", $"\"{clk[1]["changeId"]}\", 34"], lengths.Lines());
+        var lengthsFile = Path.Combine(db.Folder, "lengths.txt");
+        await Cli.RunAsync(db.With("getchanges", "-tk", Applications, "-et", "folder", "-lo", "-o", lengthsFile));
+        Assert.Equal(lengths.Lines(), (await File.ReadAllTextAsync(lengthsFile)).Lines());
 
         var (_, missing) = await Cli.RunAsync(db.With("getchanges"));
         Assert.Contains("Error: Missing parameter: -clk", missing);

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 
@@ -20,6 +21,9 @@ public record ChangeQuery(string ChangeLogKey)
     /// <summary>Changes whose new or old values hold this field.</summary>
     public string? FieldName { get; init; }
 
+    /// <summary>Changes whose new or old value of <see cref="FieldName"/> (of any field, without one) is this text.</summary>
+    public string? FieldValue { get; init; }
+
     public static ChangeQuery Create(string changeLogKey) => new(changeLogKey);
 
     public bool Matches(Change change)
@@ -30,7 +34,9 @@ public record ChangeQuery(string ChangeLogKey)
                                     && (ChangeId.RandomValue == null || change.ChangeId.RandomValue == ChangeId.RandomValue)))
            && (FromSequence == null || change.ChangeId.Sequence >= FromSequence)
            && (ToSequence == null || change.ChangeId.Sequence <= ToSequence)
-           && (FieldName == null || change.NewValues.ContainsKey(FieldName) || change.OldValues.ContainsKey(FieldName));
+           && (FieldName == null || change.NewValues.ContainsKey(FieldName) || change.OldValues.ContainsKey(FieldName))
+           && (FieldValue == null || new[] { change.NewValues, change.OldValues }.Any(values => values.Any(kv =>
+               (FieldName == null || kv.Key == FieldName) && (kv.Value as string ?? JsonConvert.SerializeObject(kv.Value)) == FieldValue)));
 }
 
 public record AddChangesResult(int ChangeCount, int ContentRowCount)

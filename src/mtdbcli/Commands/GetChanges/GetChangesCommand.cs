@@ -51,6 +51,7 @@ public class GetChangesCommand : ICommand
 			ToSequence = parameters.ToSequence == null ? null : int.Parse(parameters.ToSequence),
 			ContentId = parameters.ContentId == null ? null : int.Parse(parameters.ContentId),
 			FieldName = parameters.FieldName,
+			FieldValue = parameters.FieldValue,
 		};
 		StreamWriter? outputStream = null;
 		if (parameters.OutputFile != null)
@@ -102,9 +103,13 @@ public class GetChangesCommand : ICommand
 
 		if (outputStream != null)
 		{
-			var changesFile = new ChangesFile(changesFileChanges.ToArray());
-			await outputStream.WriteAsync(System.Text.Json.JsonSerializer.Serialize(changesFile, JsonOptions.DefaultIndented))
-				.ConfigureAwait(false);
+			if (!parameters.LengthOnly)
+			{
+				var changesFile = new ChangesFile(changesFileChanges.ToArray());
+				await outputStream.WriteAsync(System.Text.Json.JsonSerializer.Serialize(changesFile, JsonOptions.DefaultIndented))
+					.ConfigureAwait(false);
+			}
+
 			await outputStream.FlushAsync(cancellationToken).ConfigureAwait(false);
 		}
 	}
