@@ -194,7 +194,7 @@ public class ChangeCommandTests
 
         var (_, healthy) = await Cli.RunAsync(db.With("repair", "-sm"));
         await db.ExecuteAsync(ContentRowWithoutChangeRow(changeLog));
-        var (_, output) = await Cli.RunAsync(db.With("repair", "-sm"));
+        var (_, output) = await Cli.RunAsync(["repair", "-sm", .. db.Options]);
         var (_, report) = await Cli.RunAsync(db.With("report"));
 
         Assert.Contains("Nothing to repair.", healthy);
@@ -202,6 +202,7 @@ public class ChangeCommandTests
         Assert.Contains("Database successfully repaired.", output);
         Assert.Contains("Checking database if repair was successful ...", output);
         Assert.DoesNotContain("Cl_Ch_", output[output.IndexOf("successfully repaired", StringComparison.Ordinal)..]);
+        Assert.Contains("Finished. Found ", output.Lines()[^1]);
         var json = JObject.Parse(report);
         Assert.Equal(3, (int)json["sequence"]!.Single(s => ((string)s["name"]!).Contains(changeLog))["value"]!);
         Assert.Equal("6-1", (string?)json["documents"]!.Single(d => (string?)d["id"] == changeLog)["content"]!["commitedRange"]!["to"]);
@@ -209,8 +210,8 @@ public class ChangeCommandTests
     }
 
     /// <summary>A content row that was written without its change row, as a crash would leave it.</summary>
-    public static string ContentRowWithoutChangeRow(string changeLog) =>
-        $$"""insert into Cl_Co_{{changeLog}} (ContentId, Content) values (3, '[{"changeId":"6-1","changeType":"Insert","entityType":"group","entityId":6,"oldValues":{},"newValues":{"key":"idle","name":"Idle"},"isUndo":false,"createdUtcTime":"2026-12-10T00:00:00Z","createdBy":"x"}]')""";
+    public static string ContentRowWithoutChangeRow(string changeLog, int contentId = 3, int sequence = 6) =>
+        $$"""insert into Cl_Co_{{changeLog}} (ContentId, Content) values ({{contentId}}, '[{"changeId":"{{sequence}}-1","changeType":"Insert","entityType":"group","entityId":{{sequence}},"oldValues":{},"newValues":{"key":"idle","name":"Idle"},"isUndo":false,"createdUtcTime":"2026-12-10T00:00:00Z","createdBy":"x"}]')""";
 }
 
 internal static class StandInWriterKeys

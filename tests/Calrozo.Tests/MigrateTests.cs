@@ -69,15 +69,29 @@ public class MigrateTests
         await using var db = await StandInDb.CreateAsync();
         var changeLog = StandInDb.PublicChangeLog(StandInDb.ComputerUsage);
         await db.ExecuteAsync(ChangeCommandTests.ContentRowWithoutChangeRow(changeLog));
+        await db.ExecuteAsync(ChangeCommandTests.ContentRowWithoutChangeRow(StandInDb.PublicChangeLog(StandInDb.Tags), 2, 5));
+        var privateSequence = $"Timeline/Content/{StandInWriterKeys.Private(StandInDb.Applications)}/Id";
+        await db.ExecuteAsync($"update Sequence set Value = 0 where Name = '{privateSequence}'");
 
         var (_, output) = await Cli.RunAsync("repair", "-dbpa", db.Folder);
         var (_, changes) = await Cli.RunAsync(db.With("getchanges", "-tk", StandInDb.ComputerUsage, "-nf"));
+        var (_, tagChanges) = await Cli.RunAsync(db.With("getchanges", "-tk", StandInDb.Tags, "-nf"));
+        var (_, sequence) = await Cli.RunAsync(db.With("query", "-c", $"select Value from Sequence where Name = '{privateSequence}'", "-nf"));
+        var files = Directory.GetFiles(db.Folder).Select(Path.GetFileName).Order().ToList();
+        // A database file of another name is repaired in its own place.
+        var copy = Path.Combine(db.Folder, "copy.db");
+        File.Copy(Path.Combine(db.Folder, "ManicTimeCore.corrupted.db"), copy);
+        await Cli.RunAsync("repair", "-dbpa", copy);
+        var (_, copyChanges) = await Cli.RunAsync("getchanges", "-dbpa", copy, "-tk", StandInDb.ComputerUsage, "-nf");
 
         Assert.Contains("Database successfully migrated.", output);
         Assert.Contains("Database successfully repaired.", output);
         Assert.DoesNotContain($"Cl_Co_{changeLog}", output[output.IndexOf("successfully repaired", StringComparison.Ordinal)..]);
-        Assert.Equal(["ManicTimeCore.corrupted.db", "ManicTimeCore.db", "ManicTimeReports.db"], Directory.GetFiles(db.Folder).Select(Path.GetFileName).Order());
+        Assert.Equal(["ManicTimeCore.corrupted.db", "ManicTimeCore.db", "ManicTimeReports.db"], files);
         Assert.Equal(6, changes.Lines().Length);
+        Assert.Equal(5, tagChanges.Lines().Length);
+        Assert.Equal("""{"Value":1}""", sequence.Trim());
+        Assert.Equal(6, copyChanges.Lines().Length);
     }
 
     [Fact]

@@ -31,6 +31,7 @@ public class RepairCommand : ICommand
         var databaseOk = true;
         string? databasePath = null;
         string? tempDatabasePath = null;
+        DbConnection? tempConnection = null;
         try
         {
             await foreach (var changeLog in queryable
@@ -61,17 +62,19 @@ public class RepairCommand : ICommand
                     else
                     {
                         var commandArgs = CreateMigrateParameters(parameters.ConnectionProvider.ConnectionString);
-                        await new MigrateCommand().ExecuteAsync(commandArgs, cancellationToken);
-                        await using var tempConnection = await DbConnectionProvider.Get(
-                            DatabaseType.Embedded,
-                            null,
-                            "sqlite",
-                            commandArgs[3],
-                            null,
-                            null).OpenAsync(cancellationToken).ConfigureAwait(false);
+                        if (tempConnection is null)
+                        {
+                            await new MigrateCommand().ExecuteAsync(commandArgs, cancellationToken);
+                            tempConnection = await DbConnectionProvider.Get(
+                                DatabaseType.Embedded,
+                                null,
+                                "sqlite",
+                                commandArgs[3],
+                                null,
+                                null).OpenAsync(cancellationToken).ConfigureAwait(false);
+                        }
 
                         await RepairChangeLog(tempConnection.AsQueryable(), changeLog, changeRowsContentId, cancellationToken);
-                        await tempConnection.AsQueryable().SetSequenceAsync($"Timeline/Content/{changeLog.ChangeLogKey}/Id", contentRowsContentId, cancellationToken).ConfigureAwait(false);
                         databasePath = commandArgs[1];
                         tempDatabasePath = commandArgs[3];
                     }
@@ -82,7 +85,7 @@ public class RepairCommand : ICommand
                 if (checkTableResult.Errors.Any()
                     && checkTableResult.SequenceContentId != checkTableResult.ContentRowsContentId)
                 {
-                    await queryable.SetSequenceAsync(
+                    await (tempConnection ?? connection).AsQueryable().SetSequenceAsync(
                         $"Timeline/Content/{changeLog.ChangeLogKey}/Id",
                         contentRowsContentId,
                         cancellationToken).ConfigureAwait(false);
@@ -96,6 +99,7 @@ public class RepairCommand : ICommand
             await connection.CloseAsync().ConfigureAwait(false);
             if (databasePath is not null && tempDatabasePath is not null)
             {
+                await tempConnection!.DisposeAsync().ConfigureAwait(false);
                 MoveDatabase(databasePath, tempDatabasePath);
             }
 
@@ -107,7 +111,7 @@ public class RepairCommand : ICommand
             {
                 ConsoleWriter.Success("Database successfully repaired.");
                 ConsoleWriter.Info("Checking database if repair was successful ...", ConsoleLineEnding.End);
-                await new CheckCommand().ExecuteAsync(["-dbpa", arguments[1]], cancellationToken).ConfigureAwait(false);
+                await new CheckCommand().ExecuteAsync(arguments, cancellationToken).ConfigureAwait(false);
             }
             else
             {
@@ -117,6 +121,11 @@ public class RepairCommand : ICommand
         finally
         {
             await connection.CloseAsync().ConfigureAwait(false);
+            if (tempConnection is not null)
+            {
+                await tempConnection.DisposeAsync().ConfigureAwait(false);
+            }
+
             if (tempDatabasePath is not null)
             {
                 File.Delete(tempDatabasePath);
@@ -130,8 +139,12 @@ public class RepairCommand : ICommand
         IOHelper.PerformIOActionWithRetry(
           () =>
           {
-              File.Move(databasePath, Path.Combine(dir!, "ManicTimeCore.corrupted.db"), true);
-              File.Move(tempDatabasePath, Path.Combine(dir!, "ManicTimeCore.db"), true);
+              if (File.Exists(databasePath))
+              {
+                  File.Move(databasePath, Path.Combine(dir!, "ManicTimeCore.corrupted.db"), true);
+              }
+
+              File.Move(tempDatabasePath, databasePath, true);
               File.Delete(tempDatabasePath);
           }
       );
