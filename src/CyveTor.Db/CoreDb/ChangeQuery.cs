@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 
@@ -36,7 +35,7 @@ public record ChangeQuery(string ChangeLogKey)
            && (ToSequence == null || change.ChangeId.Sequence <= ToSequence)
            && (FieldName == null || change.NewValues.ContainsKey(FieldName) || change.OldValues.ContainsKey(FieldName))
            && (FieldValue == null || new[] { change.NewValues, change.OldValues }.Any(values => values.Any(kv =>
-               (FieldName == null || kv.Key == FieldName) && (kv.Value as string ?? JsonConvert.SerializeObject(kv.Value)) == FieldValue)));
+               (FieldName == null || kv.Key == FieldName) && (kv.Value as string ?? kv.Value.ToJson()) == FieldValue)));
 }
 
 public record AddChangesResult(int ChangeCount, int ContentRowCount)
