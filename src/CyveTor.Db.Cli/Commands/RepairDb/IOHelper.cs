@@ -1,21 +1,18 @@
+using CyveTor.Db.CoreDb;
+
 namespace CyveTor.Db.Cli.Commands.RepairDb;
 
 public static partial class IOHelper
 {
-    public static void PerformActionWithRetry<TException>(Action action, int maxRetryCount, int minRetrySleep, int maxRetrySleep)
-        where TException : Exception
+    private static readonly ThreadSafeRandom _random = new ThreadSafeRandom();
+
+    public static void PerformIOActionWithRetry(Action action)
     {
-        for (var retry = 0; ; retry++)
-        {
-            try
-            {
-                action();
-                return;
-            }
-            catch (TException) when (retry < maxRetryCount)
-            {
-                Thread.Sleep(_random.Next(minRetrySleep, maxRetrySleep));
-            }
-        }
+        PerformIOActionWithRetry(action, 4, 50, 150);
+    }
+
+    public static void PerformIOActionWithRetry(Action action, int maxRetryCount, int minRetrySleep, int maxRetrySleep)
+    {
+        PerformActionWithRetry<IOException>(action, maxRetryCount, minRetrySleep, maxRetrySleep);
     }
 }
