@@ -47,7 +47,7 @@ internal static class Program
     {
       ConsoleWriter.Exception(ex);
 
-      return ExitCodes.UknownException;
+      return ExitCodes.UnknownException;
     }
   }
 }

@@ -72,7 +72,7 @@ public class DocumentCommandTests
 
         Assert.Equal(ExitCodes.Success, setExitCode);
         Assert.Contains("New password successfully set.", setOutput);
-        Assert.Equal(ExitCodes.UknownException, plainExitCode);
+        Assert.Equal(ExitCodes.UnknownException, plainExitCode);
         Assert.Contains("file is not a database", plainOutput);
         Assert.Equal("""{"n":3}""", withPassword.Trim());
         Assert.Equal("""{"n":3}""", decrypted.Trim());
@@ -83,7 +83,7 @@ public class DocumentCommandTests
     {
         var (exitCode, output) = await Cli.RunAsync("setpassword", "-dbpr", "postgresql", "-cs", "Host=localhost", "-np", "secret");
 
-        Assert.Equal(ExitCodes.UknownException, exitCode);
+        Assert.Equal(ExitCodes.UnknownException, exitCode);
         Assert.Contains("setpassword command can only be used with sqlite databases", output);
     }
 
@@ -148,7 +148,7 @@ public class DocumentCommandTests
     {
         var (exitCode, output) = await Cli.RunAsync("query", "-dbpa", "/no/such/file.db", "-c", "select 1");
 
-        Assert.Equal(ExitCodes.UknownException, exitCode);
+        Assert.Equal(ExitCodes.UnknownException, exitCode);
         Assert.Contains("Error: Database file '/no/such/file.db' not found.", output);
         Assert.False(File.Exists("/no/such/file.db"));
     }

@@ -145,7 +145,7 @@ public class MigrateTests
         var (exitCode, output) = await Cli.RunAsync("query", "-dbpr", "mssql", "-cs", "Server=localhost,1;Connect Timeout=1;Encrypt=false", "-c", "select 1");
         var (_, missing) = await Cli.RunAsync("query", "-dbpr", "mssql", "-c", "select 1");
 
-        Assert.Equal(ExitCodes.UknownException, exitCode);
+        Assert.Equal(ExitCodes.UnknownException, exitCode);
         Assert.Contains("Microsoft.Data.SqlClient.SqlException", output);
         Assert.Contains("Error: Missing connection string (-cs, or -csr for the reports database).", missing);
     }

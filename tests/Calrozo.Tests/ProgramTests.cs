@@ -39,7 +39,7 @@ public class ProgramTests
     {
         var (exitCode, output) = await Cli.RunAsync("query", "-dbpa", "/tmp");
 
-        Assert.Equal(ExitCodes.UknownException, exitCode);
+        Assert.Equal(ExitCodes.UnknownException, exitCode);
         Assert.Contains("Error: Missing parameter: -c", output);
     }
 }

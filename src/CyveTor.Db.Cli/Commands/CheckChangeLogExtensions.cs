@@ -14,16 +14,16 @@ public static class CheckChangeLogExtensions
         this DbQueryable queryable, ChangeLog changeLog, CancellationToken cancellationToken = default)
     {
         var changelogKey = changeLog.ChangeLogKey;
-        var changeLogCommmitedToSequence = changeLog.CommitedRange?.To.Sequence;
+        var changeLogCommitedToSequence = changeLog.CommitedRange?.To.Sequence;
         var (changeRowsMaxSequence, changeRowsContentId) =
             await queryable.GetChangeRowsMaxLastSequenceWithChangeIdAsync(changeLog.ChangeLogKey, cancellationToken)
                 .ConfigureAwait(false);
 
         var errors = new List<string>();
-        if (changeRowsMaxSequence != changeLogCommmitedToSequence)
+        if (changeRowsMaxSequence != changeLogCommitedToSequence)
         {
             errors.Add($"Cl_Ch_{changelogKey} LastSequence: {changeRowsMaxSequence} != " +
-                       $"Document committed range to: {changeLogCommmitedToSequence}");
+                       $"Document committed range to: {changeLogCommitedToSequence}");
         }
 
         var contentRowsContentId = await queryable.GetContentMaxContentIdAsync(changelogKey, cancellationToken)
@@ -53,7 +53,7 @@ public static class CheckChangeLogExtensions
             contentRowsContentId ?? 0,
             changeRowsMaxSequence ?? 0,
             Convert.ToInt32(contentIdFromChangeLogKeySequenceId),
-            changeLogCommmitedToSequence ?? 0);
+            changeLogCommitedToSequence ?? 0);
     }
     
     public static async IAsyncEnumerable<CheckError> CheckChangeLogChangesAsync(

@@ -40,10 +40,10 @@ namespace CyveTor.Db.Cli.Commands.MigrateDb
 				await SqliteDatabase.CreateEmptyDatabaseAsync(connectionStringBuilder.DataSource, connectionStringBuilder.Password, cancellationToken);
 			}
 
-			await Migrateasync(parameters.ConnectionProvider, targetConnectionProvider, cancellationToken).ConfigureAwait(false);
+			await MigrateAsync(parameters.ConnectionProvider, targetConnectionProvider, cancellationToken).ConfigureAwait(false);
 		}
 
-		private async Task Migrateasync(IDbConnectionProvider sourceConnectionProvider, IDbConnectionProvider targetConnectionProvider, CancellationToken cancellationToken)
+		private async Task MigrateAsync(IDbConnectionProvider sourceConnectionProvider, IDbConnectionProvider targetConnectionProvider, CancellationToken cancellationToken)
 		{
 			MigrationContext context = MigrationContext.Create(sourceConnectionProvider, targetConnectionProvider);
 

@@ -52,7 +52,7 @@ public class RepairCommand : ICommand
 
                 if (checkTableResult.Errors.Any()
                     && changeRowsContentId < contentRowsContentId
-                    && checkTableResult.ChangeRowsMaxLastSequence == checkTableResult.ChangeLogCommmitedToSequence)
+                    && checkTableResult.ChangeRowsMaxLastSequence == checkTableResult.ChangeLogCommitedToSequence)
                 {
                     await queryable.DeleteDocumentTypeFromDocument("ChangeLogIndex", cancellationToken);
                     if (parameters.SkipMigrate || parameters.ConnectionProvider is not SqliteDbConnectionProvider)
