@@ -380,13 +380,13 @@ public static class CheckCommandDbQueryableExtensions
 
             IAsyncEnumerable<CheckError> checkIndexAsync = indexName switch
             {
-                "EcId" =>
+                ChangeLogEntityChangeByEntityIdIndex.Name =>
                     queryable.CheckEntityChangeByEntityIdIndexAsync(context, changeLog, snapshot, cancellationToken),
 
-                "Ek" =>
+                ChangeLogEntityKeyIndex.Name =>
                     queryable.CheckEntityKeyIndexAsync(context, changeLog, timeline.Schema, snapshot, cancellationToken),
 
-                "Erc" =>
+                ChangeLogEntityReferenceCountIndex.Name =>
                     queryable.CheckEntityReferenceCountIndexAsync(context, changeLog, timeline.Schema, snapshot, cancellationToken),
 
                 _ => throw new InvalidOperationException("Unknown index '" + indexName + "'.")
@@ -456,7 +456,7 @@ public static class CheckCommandDbQueryableExtensions
     static async IAsyncEnumerable<CheckError> CheckEntityChangeByEntityIdIndexAsync(this DbQueryable queryable, CheckContext context,
         ChangeLog changeLog, ChangeLogEntities entitiesSnapshot, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var indexCountByEntityId = entitiesSnapshot
+        var changeByEntityId = entitiesSnapshot
             .GetAll()
             .ToDictionary(c => c.EntityId);
 
@@ -471,9 +471,9 @@ public static class CheckCommandDbQueryableExtensions
             entityChangeByEntityIdIndex[row.EntityId] = row;
         }
 
-        foreach (var entityId in indexCountByEntityId.Keys.Union(entityChangeByEntityIdIndex.Keys).Union(deletedEntities.Keys).Order()) // Also entities from index are getting checked (orphaned entities)
+        foreach (var entityId in changeByEntityId.Keys.Union(entityChangeByEntityIdIndex.Keys).Union(deletedEntities.Keys).Order()) // Also entities from index are getting checked (orphaned entities)
         {
-            var entity = indexCountByEntityId.GetValueOrDefault(entityId);
+            var entity = changeByEntityId.GetValueOrDefault(entityId);
 
             var expectedCurrentChangeSequence = entity is not null
                 ? entity.ChangeId.Sequence
@@ -584,21 +584,21 @@ public static class CheckCommandDbQueryableExtensions
             .GetReferenceCounts(schema)
             .ToDictionary(c => c.EntityId, c => (int?)c.ReferenceCount);
 
-        var erotByEntityId = new Dictionary<int, int?>();
+        var indexReferenceCountByEntityId = new Dictionary<int, int?>();
 
         await foreach (var item in queryable.GetEntityReferenceCountIndexRowsAsync(changeLog.ChangeLogKey, cancellationToken)
                            .WithCancellation(cancellationToken))
         {
-            erotByEntityId[item.EntityId] = item.ReferenceCount;
+            indexReferenceCountByEntityId[item.EntityId] = item.ReferenceCount;
         }
 
         foreach (var entityId in
                  referenceCountsByEntityId.Keys
-                     .Union(erotByEntityId.Keys)
+                     .Union(indexReferenceCountByEntityId.Keys)
                      .Order()) // Also entities from index are getting checked (orphaned entities)
         {
             var referenceCount = referenceCountsByEntityId.GetValueOrDefault(entityId);
-            var erot = erotByEntityId.GetValueOrDefault(entityId);
+            var indexReferenceCount = indexReferenceCountByEntityId.GetValueOrDefault(entityId);
 
             if (referenceCount is null)
             {
@@ -606,16 +606,16 @@ public static class CheckCommandDbQueryableExtensions
                 continue;
             }
 
-            if (erot is null)
+            if (indexReferenceCount is null)
             {
                 yield return context.Error($"Entity {entityId} not found in index.");
                 continue;
             }
 
-            if (referenceCount != erot)
+            if (referenceCount != indexReferenceCount)
             {
                 yield return context.Error($"Invalid reference count for entity {entityId}. " +
-                                           $"Expected {referenceCount}, actual {erot}.");
+                                           $"Expected {referenceCount}, actual {indexReferenceCount}.");
             }
         }
     }
