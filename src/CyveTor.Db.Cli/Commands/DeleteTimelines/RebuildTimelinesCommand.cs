@@ -149,20 +149,20 @@ public class RebuildTimelinesCommand : ICommand
       return;
     }
 
-    RandomSequence toSeq =
+    RandomSequence firstChangeId =
       RandomSequence.Parse(
         publicChangeLog.CommitedRange.From);
-    RandomSequence fromSeq =
+    RandomSequence lastChangeId =
       RandomSequence.Parse(
         publicChangeLog.CommitedRange.To);
 
     Console.WriteLine(
-      $"Timeline has {fromSeq.Sequence - toSeq.Sequence + 1} changes.");
+      $"Timeline has {lastChangeId.Sequence - firstChangeId.Sequence + 1} changes.");
 
     var revisedFromSequence =
-      Math.Max(toSeq.Sequence, fromSequence.GetValueOrDefault(toSeq.Sequence));
+      Math.Max(firstChangeId.Sequence, fromSequence.GetValueOrDefault(firstChangeId.Sequence));
     var revisedToSequence =
-      Math.Min(fromSeq.Sequence, toSequence.GetValueOrDefault(fromSeq.Sequence));
+      Math.Min(lastChangeId.Sequence, toSequence.GetValueOrDefault(lastChangeId.Sequence));
 
     if (revisedFromSequence > revisedToSequence)
     {
@@ -194,10 +194,10 @@ public class RebuildTimelinesCommand : ICommand
         $"Cleared public change log " +
         $"'{timeline.PublicChangeLog.ChangeLogKey}' not found.");
 
-    SqlChangeLog cl = afterClear.CreateChangeLog();
+    SqlChangeLog clearedChangeLog = afterClear.CreateChangeLog();
     await queryable.AddChangesAsync(
-      cl.ChangeLog,
-      cl.ContentSize,
+      clearedChangeLog.ChangeLog,
+      clearedChangeLog.ContentSize,
       newChanges,
       cancellationToken).ConfigureAwait(false);
 
@@ -220,14 +220,14 @@ public class RebuildTimelinesCommand : ICommand
                oldEntities.Folders.Values.OrderBy(c => c.EntityId))
       {
         changeId = changeId.Next();
-        var subByOldId = Change.CreateNew(
+        var newFolder = Change.CreateNew(
           changeId,
           oldFolder.EntityType,
           ++entityId,
           oldFolder.NewValues,
           null);
-        newFolderByOldId.Add(oldFolder.EntityId, subByOldId);
-        yield return subByOldId;
+        newFolderByOldId.Add(oldFolder.EntityId, newFolder);
+        yield return newFolder;
       }
     }
 
@@ -239,14 +239,14 @@ public class RebuildTimelinesCommand : ICommand
                  .TakeWhile((c, i) => c.EntityId == i + 1))
       {
         changeId = changeId.Next();
-        var subByOldId = Change.CreateNew(
+        var newGroup = Change.CreateNew(
           changeId,
           oldGroup.EntityType,
           ++entityId,
           oldGroup.NewValues,
           null);
-        newGroupByOldId.Add(oldGroup.EntityId, subByOldId);
-        yield return subByOldId;
+        newGroupByOldId.Add(oldGroup.EntityId, newGroup);
+        yield return newGroup;
       }
     }
 
