@@ -18,7 +18,7 @@ namespace CyveTor.Db.Cli.Commands.Watch
 				DocumentTypes = ["Timeline", "ChangeLog", "TimelineSubscription", "ScreenshotEnvironment"],
 			};
 
-			var timelineStatesOuter = new Dictionary<string, TimelineState>();
+			var previousTimelineStates = new Dictionary<string, TimelineState>();
 
 			Console.WriteLine("Time     C TimelineKey                              OwnerId Name            Public sequence          Private sequence          Report sequence          Report pct");
 			Console.WriteLine("------------------------------------------------------------------------------------------------------------------------------------------------------------------");
@@ -39,22 +39,19 @@ namespace CyveTor.Db.Cli.Commands.Watch
 						}
 					}
 
-					var timelineStatesInner = timelineStatesBuilder
+					var currentTimelineStates = timelineStatesBuilder
 											.Build()
 											.ToDictionary(s => s.TimelineKey);
 
-					var keys = timelineStatesOuter.Keys.Union(timelineStatesInner.Keys);
-					var timelinePairs = keys.Select(key => (f: timelineStatesOuter.GetValueOrDefault(key),
-															s: timelineStatesInner.GetValueOrDefault(key)))
-											.OrderBy(x => x.f?.OwnerId ?? x.s!.OwnerId)
-											.ThenBy(x => x.f?.SchemaName ?? x.s!.SchemaName)
-											.ThenBy(x => x.f?.TimelineKey ?? x.s!.TimelineKey)
+					var keys = previousTimelineStates.Keys.Union(currentTimelineStates.Keys);
+					var timelinePairs = keys.Select(key => (Old: previousTimelineStates.GetValueOrDefault(key),
+															Current: currentTimelineStates.GetValueOrDefault(key)))
+											.OrderBy(x => x.Old?.OwnerId ?? x.Current!.OwnerId)
+											.ThenBy(x => x.Old?.SchemaName ?? x.Current!.SchemaName)
+											.ThenBy(x => x.Old?.TimelineKey ?? x.Current!.TimelineKey)
 											.ToArray();
-					foreach (var pair in timelinePairs)
+					foreach (var (old, current) in timelinePairs)
 					{
-						var old = pair.f;
-						var current = pair.s;
-
 						if (parameters.TimelineKey != null)
 						{
 							if ((old?.TimelineKey ?? current!.TimelineKey) != parameters.TimelineKey)
@@ -103,7 +100,7 @@ namespace CyveTor.Db.Cli.Commands.Watch
 						));
 					}
 
-					timelineStatesOuter = timelineStatesInner;
+					previousTimelineStates = currentTimelineStates;
 
 					await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
 				}
