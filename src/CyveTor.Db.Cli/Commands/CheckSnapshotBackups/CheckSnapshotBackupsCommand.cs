@@ -105,7 +105,7 @@ namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups
             CancellationToken cancellationToken)
         {
             var backupDir = parameters.BackupDir;
-            var directorylessBackupDir = Path.Combine(backupDir, "unzipped");
+            var unzippedBackupDir = Path.Combine(backupDir, "unzipped");
 
             var snapshotBackups = directory.EnumerateFiles()
                 .Select(p => SnapshotBackup.ParseOrNull(p.Name))
@@ -120,14 +120,14 @@ namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups
             }
             
             SnapshotBackup? previousBackup = null;
-            var currentDatabaseDir = Directory.CreateDirectory(Path.Combine(directorylessBackupDir, "current"));
+            var currentDatabaseDir = Directory.CreateDirectory(Path.Combine(unzippedBackupDir, "current"));
             var currentDatabaseFilePath = Path.Combine(currentDatabaseDir.FullName, SqliteDbPath.GetFileName(DatabaseType.Core));
             if (File.Exists(currentDatabaseFilePath))
             {
                 File.Delete(currentDatabaseFilePath);
             }
                 
-            var previousDatabaseDir = Directory.CreateDirectory(Path.Combine(directorylessBackupDir, "previous"));
+            var previousDatabaseDir = Directory.CreateDirectory(Path.Combine(unzippedBackupDir, "previous"));
             var previousDatabaseFilePath = Path.Combine(previousDatabaseDir.FullName, SqliteDbPath.GetFileName(DatabaseType.Core));
             if (File.Exists(previousDatabaseFilePath))
             {

@@ -16,8 +16,7 @@ public class GetDocumentsCommand : ICommand
         var parameters = new GetDocumentsCommandParameters(arguments);
         await using var connection = await parameters.ConnectionProvider.OpenAsync(cancellationToken).ConfigureAwait(false);
 
-        var databaseProvider = connection.AsQueryable();
-        await foreach (var document in databaseProvider.GetDocumentsAsync(DocumentQuery.Create(parameters.DocumentType, null), cancellationToken).ConfigureAwait(false))
+        await foreach (var document in connection.AsQueryable().GetDocumentsAsync(DocumentQuery.Create(parameters.DocumentType, null), cancellationToken).ConfigureAwait(false))
         {
             ConsoleWriter.Serializable(document);
         }

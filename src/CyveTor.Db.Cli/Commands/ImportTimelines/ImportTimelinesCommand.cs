@@ -234,11 +234,11 @@ public class ImportTimelinesCommand: ICommand
         );
 
         ConsoleWriter.Info("Importing activities", ConsoleLineEnding.Continue);
-        SqlChangeLog changes = TargetChangeLog.Create(targetTimeline, targetChangeLogByChangeLogKey);
-        CyveTor.Db.CoreDb.AddChangesResult result = await targetQueryable.AddChangesAsync(
-            changes.ChangeLog,
-            changes.ContentSize,
-            targetChanges.GetNewChanges(sourceChanges, changes.ChangeLog.CommitedRange?.To, changes.ChangeLog.EntityId),
+        SqlChangeLog targetChangeLog = TargetChangeLog.Create(targetTimeline, targetChangeLogByChangeLogKey);
+        AddChangesResult result = await targetQueryable.AddChangesAsync(
+            targetChangeLog.ChangeLog,
+            targetChangeLog.ContentSize,
+            targetChanges.GetNewChanges(sourceChanges, targetChangeLog.ChangeLog.CommitedRange?.To, targetChangeLog.ChangeLog.EntityId),
             cancellationToken
         );
         ConsoleWriter.Info($"Imported: {result.ToJson()}");

@@ -15,7 +15,7 @@ public class TargetChanges
 
     public TargetChanges(IEnumerable<Change> targetChanges)
     {
-        var activityContentHashByIds = new Dictionary<int, string>();
+        var activityContentHashById = new Dictionary<int, string>();
         var groupKeyById = new Dictionary<int, string>();
         var folderKeyById = new Dictionary<int, string>();
 
@@ -27,11 +27,11 @@ public class TargetChanges
             {
                 if (targetChange.ChangeType == ChangeType.Delete)
                 {
-                    activityContentHashByIds.Remove(targetChange.EntityId);
+                    activityContentHashById.Remove(targetChange.EntityId);
                 }
                 else
                 {
-                    activityContentHashByIds[targetChange.EntityId] = targetChange.NewValues.GetContentHash(groupKeyById[targetChange.NewValues.GetValue<int>("groupId")]);
+                    activityContentHashById[targetChange.EntityId] = targetChange.NewValues.GetContentHash(groupKeyById[targetChange.NewValues.GetValue<int>("groupId")]);
                 }
             }
             else if (targetChange.EntityType == EntityTypes.Group)
@@ -58,9 +58,9 @@ public class TargetChanges
             }
         }
 
-        ConsoleWriter.Info($"{targetChangeCount} changes found. {activityContentHashByIds.Count} activities, {groupKeyById.Count} groups, {folderKeyById.Count} folders");
+        ConsoleWriter.Info($"{targetChangeCount} changes found. {activityContentHashById.Count} activities, {groupKeyById.Count} groups, {folderKeyById.Count} folders");
 
-        _activityContentHashes = activityContentHashByIds.Values.ToHashSet();
+        _activityContentHashes = activityContentHashById.Values.ToHashSet();
         _groupIdByKey = groupKeyById.ToDictionary(kv => kv.Value, kv => kv.Key, StringComparer.OrdinalIgnoreCase);
         _folderIdByKey = folderKeyById.ToDictionary(kv => kv.Value, kv => kv.Key, StringComparer.OrdinalIgnoreCase);
     }

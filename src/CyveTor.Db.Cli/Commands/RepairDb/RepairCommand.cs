@@ -168,8 +168,8 @@ public class RepairCommand : ICommand
                      .OrderBy(x => x)
                      .ToArrayAsync(cancellationToken).ConfigureAwait(false))
         {
-            var i = ChangeQuery.Create(changelogKey) with { ContentId = contentId };
-            var maxRandomSequence = await queryable.GetChangesAsync(i, cancellationToken)
+            var query = ChangeQuery.Create(changelogKey) with { ContentId = contentId };
+            var maxRandomSequence = await queryable.GetChangesAsync(query, cancellationToken)
                 .OrderByDescending(x => x.ChangeId.Sequence)
                 .Select(c => c.ChangeId)
                 .FirstAsync(cancellationToken).ConfigureAwait(false);

@@ -15,10 +15,10 @@ public class ReportCommand : ICommand
 
         await using var connection = await parameters.ConnectionProvider.OpenAsync(cancellationToken).ConfigureAwait(false);
 
-        var reportConfig = new[] { "Environment", "Timeline", "ChangeLog", "ChangeLogIndex" };
+        var documentTypes = new[] { "Environment", "Timeline", "ChangeLog", "ChangeLogIndex" };
         var documents = await connection
             .AsQueryable()
-            .GetDocumentsAsync(SharedDb.DocumentQuery.All with { DocumentTypes = reportConfig }, cancellationToken)
+            .GetDocumentsAsync(SharedDb.DocumentQuery.All with { DocumentTypes = documentTypes }, cancellationToken)
             .OrderBy(x => x.DocumentType)
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
