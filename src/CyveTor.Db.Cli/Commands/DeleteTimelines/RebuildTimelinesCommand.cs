@@ -259,8 +259,8 @@ public class RebuildTimelinesCommand : ICommand
           TimeInterval: ActivityTimeInterval.GetOrNull(
             c.NewValues)))
         .Where(x => x.TimeInterval != null)
-        .OrderBy(x => x.TimeInterval!.Start)
-        .ThenBy(x => x.TimeInterval!.End)
+        .OrderBy(x => x.TimeInterval!.StartLocal)
+        .ThenBy(x => x.TimeInterval!.EndLocal)
         .Select(x => x.Change)
         .ToArray();
     var activityCountWithInvalidTime = oldEntities.Activities.Count -

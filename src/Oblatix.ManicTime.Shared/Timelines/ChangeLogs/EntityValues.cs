@@ -78,13 +78,9 @@ public sealed class EntityValues : IEnumerable<KeyValuePair<string, object?>>
 }
 
 /// <summary>The local start and end time of an activity ("startLocalTime", "endLocalTime").</summary>
-public record ActivityTimeInterval(DateTime Start, DateTime End)
+public record ActivityTimeInterval(DateTime StartLocal, DateTime EndLocal)
 {
     public const string TimeFormat = "yyyy-MM-ddTHH:mm:ss";
-
-    public DateTime StartLocal => Start;
-
-    public DateTime EndLocal => End;
 
     /// <summary>The activity's time, or null when a time is missing, not in <see cref="TimeFormat"/> or ends before it starts.</summary>
     public static ActivityTimeInterval? GetOrNull(EntityValues values)
