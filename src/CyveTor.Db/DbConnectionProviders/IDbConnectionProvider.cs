@@ -42,7 +42,7 @@ public interface IDbMigrationTargetProvider : IDbMigrationProvider
     string CreateEntitySourceMapTableScript(string tableName, out string createdTableName);
 }
 
-/// <summary>A provider whose database can be the source and the target of a migration (the tables of DESIGN.md section 5).</summary>
+/// <summary>A provider whose database can be the source and the target of a migration.</summary>
 public abstract class MigrationDbConnectionProvider : IDbMigrationSourceProvider, IDbMigrationTargetProvider
 {
     public abstract string ConnectionString { get; }
