@@ -86,7 +86,7 @@ public class RepairCommand : ICommand
                     && checkTableResult.SequenceContentId != checkTableResult.ContentRowsContentId)
                 {
                     await (tempConnection ?? connection).AsQueryable().SetSequenceAsync(
-                        $"Timeline/Content/{changeLog.ChangeLogKey}/Id",
+                        CoreDbQueryableExtensions.GetContentSequenceName(changeLog.ChangeLogKey),
                         contentRowsContentId,
                         cancellationToken).ConfigureAwait(false);
 
@@ -154,7 +154,7 @@ public class RepairCommand : ICommand
     {
         var sqliteConnectionStringBuilder = new SqliteConnectionStringBuilder(connectionString);
         var tempDbPath = Path.Combine(Path.GetDirectoryName(sqliteConnectionStringBuilder.DataSource)!, "ManicTimeCore.repaired.db");
-        return ["-dbpa", sqliteConnectionStringBuilder.DataSource ?? "", "-tdbpa", tempDbPath ?? ""];
+        return ["-dbpa", sqliteConnectionStringBuilder.DataSource ?? "", "-tdbpa", tempDbPath];
     }
 
     private async Task RepairChangeLog(DbQueryable queryable, ChangeLog changeLog, int changeRowsContentId,
