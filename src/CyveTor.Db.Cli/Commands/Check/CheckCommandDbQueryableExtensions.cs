@@ -46,12 +46,12 @@ public static class CheckCommandDbQueryableExtensions
             changeLogs[document.ChangeLogKey] = document;
         }
 
-        IReadOnlyDictionary<int, SqlReport> snapshotByReportId;
+        IReadOnlyDictionary<int, SqlReport> reportByReportId;
         IReadOnlyDictionary<string, ReportsDbTimeline> reportTimelineByPublishKey;
 
         if (reportsQueryable is null)
         {
-            snapshotByReportId = ReadOnlyDictionary<int, SqlReport>.Empty;
+            reportByReportId = ReadOnlyDictionary<int, SqlReport>.Empty;
             reportTimelineByPublishKey = ReadOnlyDictionary<string, ReportsDbTimeline>.Empty;
         }
         else
@@ -63,7 +63,7 @@ public static class CheckCommandDbQueryableExtensions
                 reportById[report.ReportId] = report;
             }
 
-            snapshotByReportId = reportById;
+            reportByReportId = reportById;
 
             var timelineByPublishKey = new Dictionary<string, ReportsDbTimeline>();
 
@@ -184,7 +184,7 @@ public static class CheckCommandDbQueryableExtensions
             if (reportsQueryable is not null)
             {
                 await foreach (var error in reportsQueryable
-                                   .CheckTimelineReportAsync(context, timeline, snapshotByReportId,
+                                   .CheckTimelineReportAsync(context, timeline, reportByReportId,
                                        reportTimelineByPublishKey, snapshotByChangeLogKeyAndSequence, cancellationToken)
                                    .ConfigureAwait(false))
                 {

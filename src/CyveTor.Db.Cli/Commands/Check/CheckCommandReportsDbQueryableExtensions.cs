@@ -23,7 +23,6 @@ public static class CheckCommandReportsDbQueryableExtensions
         Dictionary<string, Dictionary<int, ChangeLogEntities>> snapshotByChangeLogKeyAndSequence,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        await Task.Delay(1, cancellationToken).ConfigureAwait(false);
         var lastChangeId = timeline.GetLastChangeId();
         if (lastChangeId == null)
         {
