@@ -7,7 +7,7 @@ public static class EntityValuesExtensions
 	public static string GetContentHash(this EntityValues entityValues, string groupKey)
 	{
 		EntityValues filtered = entityValues.Remove("groupId", "relatedActivityId");
-		return HashHelper.GetHashAsBase64String((groupKey.ToUpperInvariant() + "\n" + filtered.ToJson()));
+		return HashHelper.GetHashAsBase64String(groupKey.ToUpperInvariant() + "\n" + filtered.ToJson());
 	}
 
 	public static string GetKey(this EntityValues entityValues)

@@ -20,7 +20,7 @@ public class QueryCommand : ICommand
 
         await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 
-        ReadOnlyCollection<System.Data.Common.DbColumn> columnSchema = reader.GetColumnSchema();
+        ReadOnlyCollection<DbColumn> columnSchema = reader.GetColumnSchema();
 
         string[] columnNames = [.. columnSchema.Select(c => c.ColumnName)];
 
