@@ -79,7 +79,6 @@ public class CommandLine
 
     public static int? ParseInt32(string value)
     {
-        var val = string.IsNullOrEmpty(value) ? (int?) null : Int32.Parse(value);
-        return val;
+        return string.IsNullOrEmpty(value) ? null : Int32.Parse(value);
     }
 }

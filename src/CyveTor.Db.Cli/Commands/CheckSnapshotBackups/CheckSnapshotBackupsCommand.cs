@@ -104,8 +104,7 @@ namespace CyveTor.Db.Cli.Commands.CheckSnapshotBackups
         private async Task CheckDirectoryAsync(CheckSnapshotBackupsCommandParameters parameters, DirectoryInfo directory,
             CancellationToken cancellationToken)
         {
-            var backupDir = parameters.BackupDir;
-            var unzippedBackupDir = Path.Combine(backupDir, "unzipped");
+            var unzippedBackupDir = Path.Combine(parameters.BackupDir, "unzipped");
 
             var snapshotBackups = directory.EnumerateFiles()
                 .Select(p => SnapshotBackup.ParseOrNull(p.Name))
