@@ -1,6 +1,4 @@
-using CyveTor.Db.Cli.Commands.Compare;
-
-namespace CyveTor.Db.Cli.Commands.Check;
+namespace CyveTor.Db.Cli.Commands.Compare;
 
 public record CompareContextEntities(CompareEntity? First, CompareEntity? Second)
 {

@@ -1,3 +1,3 @@
-namespace CyveTor.Db.Cli.Commands.Check;
+namespace CyveTor.Db.Cli.Commands.Compare;
 
 public record CompareError(string Error, CompareContext Context);

@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Oblatix.ManicTime.Shared.Timelines;
 
-namespace CyveTor.Db.Cli.Commands.Check;
+namespace CyveTor.Db.Cli.Commands.Compare;
 
 public record CompareTimeline(string? TimelineKey, string? TimelineType)
 {
