@@ -36,6 +36,8 @@ public class CheckCommandTests
         { "core", $"update Cl_Erc_{ComputerUsage} set ReferenceCount = 7 where EntityId = 1", "Invalid reference count for entity 1. Expected 2, actual 7." },
         { "core", $"delete from Document where DocumentType = 'Timeline' and Id = '{StandInDb.ComputerUsage}'", $"\"error\":\"Unknown changelog\",\"warning\":null,\"context\":{{\"timeline\":{{\"timelineKey\":\"{StandInDb.Tags}\",\"timelineType\":\"ManicTime/Tags\"}},\"changeLogKey\":\"{ComputerUsage}\"" },
         { "reports", "update ReportActivity set Content = replace(Content, 'Mail', 'Spam')", "\"error\":\"Report activity 5 has invalid values\"" },
+        { "reports", "delete from ReportFolder", "\"error\":\"Report group 3 has invalid values\"" },
+        { "reports", "delete from ReportGroup", "\"error\":\"Report group list 3 has invalid values\"" },
         { "reports", """update Report set Content = replace(Content, '"subscriptionPosition":"5-', '"subscriptionPosition":"4-')""", "\"warning\":\"Report is not up-to-date. Expected: 5-" },
     };
 

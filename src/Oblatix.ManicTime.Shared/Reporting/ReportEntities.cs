@@ -59,7 +59,7 @@ public static class ReportEntityTranslator
     };
 
     public static ReportGroupList CreateGroupList(int entityId, RandomSequence changeId, string groupType, EntityValues values,
-        Func<int, ReportGroup> getGroup, string timelineKey)
+        Func<int, ReportGroup?> getGroup, string timelineKey)
     {
         var groupIds = values.GetArrayOrDefault<int>("groupIds") ?? [];
         return new ReportGroupList
@@ -69,7 +69,7 @@ public static class ReportEntityTranslator
             ChangeId = changeId,
             GroupType = groupType,
             Key = values.GetValueOrDefault<string>("key"),
-            Name = string.Join(", ", groupIds.Select(id => getGroup(id).Name)),
+            Name = string.Join(", ", groupIds.Select(id => getGroup(id)?.Name)),
             GroupIds = groupIds,
         };
     }

@@ -163,7 +163,7 @@ public static class CheckCommandReportsDbQueryableExtensions
         {
             if (coreGroupById.Remove(reportGroup.GroupId, out var coreGroupChange))
             {
-                var coreGroup = ReportEntityTranslator.CreateGroup(coreGroupChange.EntityId, coreGroupChange.ChangeId, ReportGeneratorHelper.GetReportGroupType(timeline, coreGroupChange.NewValues, id => reportFolderById[id]), coreGroupChange.NewValues, report.Report.TimelineKey);
+                var coreGroup = ReportEntityTranslator.CreateGroup(coreGroupChange.EntityId, coreGroupChange.ChangeId, ReportGeneratorHelper.GetReportGroupType(timeline, coreGroupChange.NewValues, id => reportFolderById.GetValueOrDefault(id)), coreGroupChange.NewValues, report.Report.TimelineKey);
                 if (timeline.Schema.Type.Name != "ManicTime/ComputerUsage")
                 {
                     if (commonGroupByKey.TryGetValue(ActivityReportCommonKey.Create(coreGroup), out var commonGroup))
@@ -201,7 +201,7 @@ public static class CheckCommandReportsDbQueryableExtensions
         {
             if (coreGroupListById.Remove(reportGroupList.GroupListId, out var coreGroupListChange))
             {
-                var coreGroupList = ReportEntityTranslator.CreateGroupList(coreGroupListChange.EntityId, coreGroupListChange.ChangeId, ReportGeneratorHelper.GetReportGroupType(timeline, coreGroupListChange.NewValues, id => reportFolderById[id]), coreGroupListChange.NewValues, groupId => reportGroupById[groupId], report.Report.TimelineKey);
+                var coreGroupList = ReportEntityTranslator.CreateGroupList(coreGroupListChange.EntityId, coreGroupListChange.ChangeId, ReportGeneratorHelper.GetReportGroupType(timeline, coreGroupListChange.NewValues, id => reportFolderById.GetValueOrDefault(id)), coreGroupListChange.NewValues, groupId => reportGroupById.GetValueOrDefault(groupId), report.Report.TimelineKey);
 
                 if (commonGroupListByKey.TryGetValue(ActivityReportCommonKey.Create(coreGroupList), out var commonGroup))
                 {
