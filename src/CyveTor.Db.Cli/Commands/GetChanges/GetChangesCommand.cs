@@ -53,12 +53,12 @@ public class GetChangesCommand : ICommand
 			FieldName = parameters.FieldName,
 			FieldValue = parameters.FieldValue,
 		};
-		StreamWriter? outputStream = null;
 		if (parameters.OutputFile != null)
 		{
 			ConsoleWriter.Info($"Writing to file '{Path.GetFullPath(parameters.OutputFile)}'...");
-			outputStream = new StreamWriter(parameters.OutputFile, false, Encoding.UTF8);
 		}
+
+		await using var outputStream = parameters.OutputFile == null ? null : new StreamWriter(parameters.OutputFile, false, Encoding.UTF8);
 
 		var changesFileChanges = new List<Change>();
 		await foreach (var change in database.GetChangesAsync(query, cancellationToken).ConfigureAwait(false))
