@@ -100,5 +100,6 @@ public class MigrationTransaction : IDisposable
 	{
 		_cts.Cancel();
 		_disposeConnections?.Dispose();
+		_cts.Dispose();
 	}
 }
