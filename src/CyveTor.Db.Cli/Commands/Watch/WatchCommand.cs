@@ -82,7 +82,7 @@ namespace CyveTor.Db.Cli.Commands.Watch
 						var type = old == null ? "C" : current == null ? "D" : "U";
 
 						Console.WriteLine(string.Concat(
-							now.ToString("hh:mm:ss"),
+							now.ToString("HH:mm:ss"),
 							" ",
 							type,
 							" ",
